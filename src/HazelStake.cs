@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using BepInEx;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using HarmonyLib;
