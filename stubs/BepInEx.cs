@@ -151,7 +151,13 @@ namespace BepInEx.Configuration
         public event EventHandler SettingChanged;
         public abstract object BoxedValue { get; set; }
 
-        protected void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
+        /// <summary>Set while Jotunn applies a value from the server, which raises no SettingChanged.</summary>
+        internal bool Synchronising { get; set; }
+
+        protected void OnSettingChanged()
+        {
+            if (!Synchronising) SettingChanged?.Invoke(this, EventArgs.Empty);
+        }
 
         /// <summary>Sets the entry from text: a number, plain text, or a colour as RRGGBB[AA] hex.</summary>
         public void SetSerializedValue(string value) => BoxedValue = BoxedValue switch

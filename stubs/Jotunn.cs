@@ -168,7 +168,18 @@ namespace Jotunn.Managers
                 .Where(e => e.Definition.Key == key &&
                             e.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly))
                 .ToList();
-            foreach (var entry in entries) entry.SetSerializedValue(value);
+            foreach (var entry in entries)
+            {
+                entry.Synchronising = true;
+                try
+                {
+                    entry.SetSerializedValue(value);
+                }
+                finally
+                {
+                    entry.Synchronising = false;
+                }
+            }
             if (entries.Count > 0) OnConfigurationSynchronized?.Invoke(this, EventArgs.Empty);
             return entries.Count > 0;
         }

@@ -10,7 +10,7 @@ using Jotunn.Managers;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-namespace HazelStakes.Host
+namespace HazelStakes
 {
     public sealed class Host : IDisposable
     {
@@ -228,7 +228,8 @@ namespace HazelStakes.Host
             }
             Say($"pinned: {(TerritoryOverlay.IsPinned ? "yes" : "no")}");
             if (!_player) return;
-            Say($"held: {(_player.m_rightItem?.m_dropPrefab.name ?? "nothing")}");
+            var held = _player.m_rightItem;
+            Say($"held: {(held == null ? "nothing" : $"{held.m_dropPrefab.name} x{held.m_stack}")}");
             Say($"inventory: {string.Join(", ", _player.GetInventory().GetAllItems().Select(i => $"{i.m_dropPrefab.name} x{i.m_stack}"))}");
         }
 

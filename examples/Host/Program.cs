@@ -3,7 +3,7 @@
  * the host playing the game and BepInEx for the plug-in. The README lists the commands.
  */
 using System;
-using HazelStakes.Host;
+using HazelStakes;
 
 using var host = new Host();
 string line;
