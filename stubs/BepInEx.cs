@@ -53,7 +53,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     /// <summary>Writes each line, with its level and source, to standard output.</summary>
     public class ManualLogSource
@@ -66,7 +66,6 @@ namespace BepInEx.Logging
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

@@ -214,15 +214,12 @@ public class ZNetView : MonoBehaviour
 public struct HitData
 {
     [Serializable]
-    public struct DamageModifiers
-    {
-        public float m_fire, m_pierce, m_chop;
-    }
+    public struct DamageModifiers { }
 }
 
 public class WearNTear : MonoBehaviour
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood }
+    public enum MaterialType { Wood, Stone }
 
     public float m_health = 100f;
     public MaterialType m_materialType;
@@ -294,7 +291,7 @@ public class EffectArea : MonoBehaviour
     [Flags]
     public enum Type
     {
-        None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64
+        None = 0, PlayerBase = 4
     }
 
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();

@@ -332,7 +332,6 @@ namespace Jotunn.Configs
 
     public static class PieceCategories
     {
-        public const string Misc = "Misc";
         public const string All = "All";
     }
 
@@ -350,9 +349,9 @@ namespace Jotunn.Configs
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
+    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { None, Patch }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute

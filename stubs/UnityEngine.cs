@@ -435,7 +435,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, Color> _colours = new Dictionary<string, Color>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
 
         public Material(Shader shader) => this.shader = shader;
 
@@ -445,7 +444,6 @@ namespace UnityEngine
             shader = source.shader;
             mainTexture = source.mainTexture;
             _colours = new Dictionary<string, Color>(source._colours);
-            _keywords = new HashSet<string>(source._keywords);
         }
 
         public Shader shader { get; set; }
@@ -453,8 +451,8 @@ namespace UnityEngine
         public bool HasProperty(string property) => _colours.ContainsKey(property);
         public Color GetColor(string property) => _colours.GetValueOrDefault(property);
         public void SetColor(string property, Color colour) => _colours[property] = colour;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+        // Nothing is drawn here, so shader keywords change nothing.
+        public void DisableKeyword(string keyword) { }
     }
 
     public struct Vector3
@@ -528,7 +526,6 @@ namespace UnityEngine
         }
 
         public static Color black => new Color(0, 0, 0);
-        public static Color white => new Color(1, 1, 1);
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
@@ -565,8 +562,7 @@ namespace UnityEngine
         WindowsPlayer = 2,
         LinuxPlayer = 13,
         WindowsServer = 41,
-        LinuxServer = 43,
-        OSXServer = 44
+        LinuxServer = 43
     }
 
     public static class Application
