@@ -370,24 +370,24 @@ namespace HazelStakes
             piece.m_randomTarget = false;
 
             var wear = prefab.GetComponent<WearNTear>();
-            var burnref = campfire.GetComponent<WearNTear>();
+            var campfireWear = campfire.GetComponent<WearNTear>();
             // Copied only when both components exist; otherwise the stake keeps the pole's values
             // and an error is logged.
-            if (wear && burnref)
+            if (wear && campfireWear)
             {
-                wear.m_health = burnref.m_health;
-                wear.m_materialType = burnref.m_materialType;
-                wear.m_damages = burnref.m_damages;
-                wear.m_minToolTier = burnref.m_minToolTier;
-                wear.m_burnable = burnref.m_burnable;
-                wear.m_ashDamageImmune = burnref.m_ashDamageImmune;
-                wear.m_ashDamageResist = burnref.m_ashDamageResist;
-                wear.m_supports = burnref.m_supports;
+                wear.m_health = campfireWear.m_health;
+                wear.m_materialType = campfireWear.m_materialType;
+                wear.m_damages = campfireWear.m_damages;
+                wear.m_minToolTier = campfireWear.m_minToolTier;
+                wear.m_burnable = campfireWear.m_burnable;
+                wear.m_ashDamageImmune = campfireWear.m_ashDamageImmune;
+                wear.m_ashDamageResist = campfireWear.m_ashDamageResist;
+                wear.m_supports = campfireWear.m_supports;
             }
             else
             {
                 Log.LogError($"[HazelStakes] WearNTear missing (stake: {(bool)wear}, campfire: " +
-                             $"{(bool)burnref}); durability is not at campfire parity.");
+                             $"{(bool)campfireWear}); durability is not at campfire parity.");
             }
             // Set outside the copy, so it holds even when the campfire reference is missing.
             if (wear) wear.m_noRoofWear = false;
@@ -469,12 +469,12 @@ namespace HazelStakes
             }
             // Density is segments divided by the build range, or by the projector radius when the
             // range is not positive. For example, 80 segments over 20 m gives 4 per metre.
-            var circumference = station && station.m_rangeBuild > 0
+            var benchRadius = station && station.m_rangeBuild > 0
                 ? station.m_rangeBuild
                 : _benchProjector.m_radius;
-            if (circumference > 0f && _benchProjector.m_nrOfSegments > 0)
+            if (benchRadius > 0f && _benchProjector.m_nrOfSegments > 0)
             {
-                _segmentsPerMetre = _benchProjector.m_nrOfSegments / circumference;
+                _segmentsPerMetre = _benchProjector.m_nrOfSegments / benchRadius;
             }
 
             // Persistent and disabled: nothing in it Awakes.
@@ -510,7 +510,7 @@ namespace HazelStakes
             }
             TintOwnedMaterials();
             Log.LogInfo($"[HazelStakes] ring cloned from piece_workbench segment '{_benchProjector.m_prefab.name}': " +
-                        $"{_benchProjector.m_nrOfSegments} segments at {circumference:0.#} m, " +
+                        $"{_benchProjector.m_nrOfSegments} segments at {benchRadius:0.#} m, " +
                         $"{OwnedMaterials.Count} material(s) copied");
         }
 
