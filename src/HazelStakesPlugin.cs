@@ -201,9 +201,8 @@ namespace HazelStakes
         private static void AddLocalization()
         {
             // These keys back the "$..." names used in the item and piece configs.
-            var t = LocalizationManager.Instance.GetLocalization();
-            var english = "English";
-            t.AddTranslation(ref english, new Dictionary<string, string>
+            var localization = LocalizationManager.Instance.GetLocalization();
+            localization.AddTranslation("English", new Dictionary<string, string>
             {
                 { "piece_hazelstake", "Hazel stake" },
                 { "piece_hazelstake_description", "A marked hazel pole. No monster rises from the ground within twenty-five paces of it." },

@@ -259,7 +259,7 @@ namespace Jotunn.Entities
     public class CustomLocalization
     {
         /// <summary>Texts for the language that the game shows go into its Localization.</summary>
-        public void AddTranslation(ref string language, Dictionary<string, string> translations)
+        public void AddTranslation(in string language, Dictionary<string, string> translations)
         {
             if (language != Localization.instance.GetSelectedLanguage()) return;
             foreach (var pair in translations) Localization.instance.AddWord(pair.Key, pair.Value);
