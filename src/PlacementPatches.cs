@@ -56,7 +56,7 @@ namespace HazelStakes
         }
 
         private static bool IsStakeItem(ItemDrop.ItemData item) =>
-            item?.m_dropPrefab && item.m_dropPrefab.name == "HazelStakeItem";
+            item?.m_dropPrefab && item.m_dropPrefab.name == HazelStakesPlugin.ItemPrefabName;
 
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Player), "SetupPlacementGhost")]
