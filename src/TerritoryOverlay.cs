@@ -134,7 +134,7 @@ namespace HazelStakes
             var ghostShowing = _ghost && _ghost.gameObject.activeInHierarchy;
 
             Wanted.Clear();
-            if ((_hovered || _pinned || ghostShowing))
+            if (_hovered || _pinned || ghostShowing)
             {
                 foreach (var stake in HazelStake.Placed)
                 {
