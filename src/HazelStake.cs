@@ -7,12 +7,6 @@
  * which holds the pin.
  */
 using System.Collections.Generic;
-using BepInEx;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using HarmonyLib;
 using UnityEngine;
 
 namespace HazelStakes
