@@ -103,8 +103,8 @@ namespace HazelStakes
             if (col) col.radius = radius;
 
             // The ring is drawn at exactly the collider's radius.
-            Transform markerObj = stake.transform.Find(MarkerName);
-            CircleProjector projector = markerObj ? markerObj.GetComponent<CircleProjector>() : null;
+            Transform marker = stake.transform.Find(MarkerName);
+            CircleProjector projector = marker ? marker.GetComponent<CircleProjector>() : null;
             if (projector)
             {
                 projector.m_radius = radius;
